@@ -82,6 +82,7 @@ namespace SydetroSignerNativeAppHost.Tests
             Assert.True(Verifies(answer["hash"].Value<string>()));
             Assert.Equal(3, answer["tabId"].Value<int>());
         }
+
         [Fact]
         public void MessageLoopAnswersEchoExitAndUnknownAction()
         {
