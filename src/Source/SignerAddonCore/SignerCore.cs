@@ -9,7 +9,10 @@ namespace SignerAddonCore
     {
         public static string SelectCertificate()
         {
-            var certificate = FindCertificate(c => c.HasPrivateKey && c.NotBefore <= DateTime.Now && DateTime.Now <= c.NotAfter);
+            var certificate = FindCertificate(c => c.HasPrivateKey && c.NotBefore <= DateTime.Now && DateTime.Now <= c.NotAfter
+                && c.GetKeyAlgorithm() == "1.2.840.113549.1.1.1"
+                && c.Extensions.OfType<X509KeyUsageExtension>().All(e => (e.KeyUsages & (X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.NonRepudiation)) != 0)
+                && new X509Chain().Build(c));
             return certificate == null ? "CANCEL" : Convert.ToBase64String(certificate.RawData);
         }
 

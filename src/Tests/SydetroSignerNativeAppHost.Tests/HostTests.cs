@@ -106,6 +106,7 @@ namespace SydetroSignerNativeAppHost.Tests
             Assert.Equal("CANCEL", Send("{\"actionName\":\"selectCertificate\"}", empty)["hash"].Value<string>());
             Assert.Equal("CANCEL", Send("{\"messageType\":\"signFileHashIndex\",\"hash\":\"AA==\"}", empty)["hash"].Value<string>());
             Assert.Equal("none", Send("{\"actionName\":\"signDocumentHash\",\"certificate\":\"\",\"hash\":\"none\"}", empty)["hash"].Value<string>());
+            Assert.Equal("CANCEL", Send("{\"actionName\":\"selectCertificate\"}", Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "unusable"))["hash"].Value<string>());
         }
     }
 }
