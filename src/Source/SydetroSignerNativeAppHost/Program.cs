@@ -64,7 +64,7 @@ namespace RenriTix
                 case "signDocumentHash":
                     var hash = data["hash"].Value<string>();
                     var certificate = data["certificate"].Value<string>();
-                    data["hash"] = data["hash"].Value<string>().Equals("none") ? GetSignerFullName(data["hash"].Value<string>()) : SignerCore.SignDocumentHash(certificate, hash);
+                    data["hash"] = hash.Equals("none") ? GetSignerFullName(hash) : SignerCore.SignDocumentHash(certificate, hash);
                     break;
                 default:
                     data["errorMessage"] = $"No function with name '{actionName}' was found.";
