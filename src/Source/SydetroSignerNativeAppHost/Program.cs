@@ -98,14 +98,12 @@ namespace RenriTix
             LoggerSingleton.Instance.LogMessage("Open standard input\n");
 
             var stdin = Console.OpenStandardInput();
-            var length = 0;
-
             var lengthBytes = new byte[4];
 
             LoggerSingleton.Instance.LogMessage("Read from standard Input\n");
 
             stdin.Read(lengthBytes, 0, 4);
-            length = System.BitConverter.ToInt32(lengthBytes, 0);
+            var length = BitConverter.ToInt32(lengthBytes, 0);
 
             var buffer = new char[length];
 
