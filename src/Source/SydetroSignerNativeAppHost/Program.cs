@@ -165,11 +165,11 @@ namespace RenriTix
         {
             LoggerSingleton.Instance.LogMessage("Sign hash start\n");
 
-            var getsignerfullname = Signer.getSignerFullName(fullname);
+            var signerFullName = Signer.getSignerFullName(fullname);
 
             LoggerSingleton.Instance.LogMessage("Sign hash end\n");
 
-            return getsignerfullname;
+            return signerFullName;
         }
     }
 }
